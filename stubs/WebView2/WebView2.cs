@@ -56,17 +56,11 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        private readonly string message;
+        internal string Message;
 
-        internal CoreWebView2WebMessageReceivedEventArgs(string source, string message)
-        {
-            Source = source;
-            this.message = message;
-        }
+        public string Source { get; internal set; }
 
-        public string Source { get; }
-
-        public string TryGetWebMessageAsString() => message;
+        public string TryGetWebMessageAsString() => Message;
     }
 
     public class CoreWebView2
@@ -123,7 +117,7 @@ namespace Microsoft.Web.WebView2.Core
             _ = Call("Page.navigate", new JObject { ["url"] = uri });
         }
 
-        /// <summary>Returns the script's value as JSON text, and "null" for undefined or a thrown error.</summary>
+        // The script's value as JSON text; "null" for undefined or a thrown error.
         public async Task<string> ExecuteScriptAsync(string javaScript)
         {
             JObject result = await Call("Runtime.evaluate", new JObject { ["expression"] = javaScript, ["returnByValue"] = true });
@@ -192,22 +186,23 @@ namespace Microsoft.Web.WebView2.Core
         {
             TaskCompletionSource<JObject> call;
             JToken parameters = message["params"];
+            string method = (string)message["method"];
             if (message["id"] != null && calls.TryRemove((int)message["id"], out call))
             {
                 if (message["error"] != null) call.TrySetException(new InvalidOperationException((string)message["error"]["message"]));
                 else call.TrySetResult((JObject)message["result"]);
             }
-            else if ((string)message["method"] == "Page.frameNavigated" && parameters["frame"]["parentId"] == null)
+            else if (method == "Page.frameNavigated" && parameters["frame"]["parentId"] == null)
             {
                 Source = (string)parameters["frame"]["url"];
             }
-            else if ((string)message["method"] == "Page.loadEventFired")
+            else if (method == "Page.loadEventFired")
             {
                 NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
             }
-            else if ((string)message["method"] == "Runtime.bindingCalled" && (string)parameters["name"] == Binding)
+            else if (method == "Runtime.bindingCalled" && (string)parameters["name"] == Binding)
             {
-                WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, (string)parameters["payload"]));
+                WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = Source, Message = (string)parameters["payload"] });
             }
         }
     }
