@@ -173,8 +173,10 @@ public class JobTests
         public void Go(string path)
         {
             Ui(() => { Get<WebView2>("web").CoreWebView2.Navigate(Pages + path); return 0; });
-            Until(() => Eval("location.href+document.readyState") == "\"" + Pages + path + "complete\"");
+            Loaded(Pages + path);
         }
+
+        private void Loaded(string url) => Until(() => Eval("location.href+document.readyState") == "\"" + url + "complete\"");
 
         // Types into the sign-in fields as a user does, then runs what follows in the same turn.
         public void Type(string email, string password, string then = "")
@@ -184,9 +186,9 @@ public class JobTests
 
         public void SignIn()
         {
-            Until(() => Eval("location.pathname+document.readyState") == "\"/logincomplete\"");
+            Loaded("https://litport.net/login");
             Type("user@example.com", "secret", "document.forms[0].submit()");
-            Until(() => Eval("location.href+document.readyState") == "\"" + Pages + "complete\"");
+            Loaded(Pages);
         }
 
         public int Http(params int[] packages)
