@@ -91,7 +91,11 @@ namespace Microsoft.Web.WebView2.Core
             string page = null;
             for (int i = 0; page == null; i++)
             {
-                if (web.browser.HasExited || i > 300) throw new InvalidOperationException("the browser did not start");
+                if (web.browser.HasExited || i > 300)
+                {
+                    web.Close();
+                    throw new InvalidOperationException("the browser did not start");
+                }
                 await Task.Delay(100);
                 try
                 {
