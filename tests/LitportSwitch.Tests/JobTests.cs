@@ -151,6 +151,8 @@ public class JobTests
 
         public T Ui<T>(Func<T> f) => (T)form.Invoke(f);
 
+        public void Ui(Action a) => form.Invoke(a);
+
         public string Eval(string script) => Ui(() => Get<WebView2>("web").CoreWebView2.ExecuteScriptAsync(script)).Result;
 
         public void Until(Func<bool> done, int seconds = 90)
@@ -172,7 +174,7 @@ public class JobTests
 
         public void Go(string path)
         {
-            Ui(() => { Get<WebView2>("web").CoreWebView2.Navigate(Pages + path); return 0; });
+            Ui(() => Get<WebView2>("web").CoreWebView2.Navigate(Pages + path));
             Loaded(Pages + path);
         }
 
@@ -202,13 +204,13 @@ public class JobTests
 
         public void Click()
         {
-            Ui(() => { Get<Button>("start").PerformClick(); return 0; });
+            Ui(() => Get<Button>("start").PerformClick());
             Until(() => Ui(() => Get<Button>("start").Enabled));
         }
 
         public void Dispose()
         {
-            Ui(() => { form.Close(); return 0; });
+            Ui(form.Close);
             site.Kill();
             site.WaitForExit();
         }
